@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Linq;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -29,7 +30,7 @@ namespace CCClient_WPF3
         string username = System.Environment.UserName;
         Socket ClientSocket = new Socket(SocketType.Stream, ProtocolType.IP);
         BackgroundWorker CrossThreadRecive = new BackgroundWorker();
-        public Queue<String> message_queue = new Queue<string>();
+        public ConcurrentQueue<String> message_queue = new ConcurrentQueue<string>();
         String connected_ip = "";
         Thread thread_recive;
 
@@ -62,7 +63,7 @@ namespace CCClient_WPF3
                 Thread.Sleep(1);
                 if (message_queue.Count > 0)
                 {
-                    result = message_queue.Dequeue();
+                    message_queue.TryDequeue(out result);
                 }
             }
             e.Result = result;
@@ -107,27 +108,35 @@ namespace CCClient_WPF3
             }
             catch (Exception)
             {
-
+                // A message that fails to show must not stop the display loop.
+                CrossThreadRecive.RunWorkerAsync();
             }
         }
         /// <summary>
         /// Runs forever on a background thread and only reads while the socket reports Connected.
-        /// Each read takes up to 4096 bytes and splits them on "\n". Empty pieces are dropped, so
-        /// "a\n\nb" queues only "a" and "b".
+        /// Each read takes up to 4096 bytes and splits the text on "\n"; the piece after the last "\n"
+        /// waits for the next read. Empty pieces are dropped, so "a\n\nb\n" queues only "a" and "b".
         /// </summary>
         public void Recive()
         {
+            string rest = "";
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             while (true)
             {
                 Thread.Sleep(1);
                 byte[] bytes = new byte[4096];
+                char[] chars = new char[4096];
                 if (ClientSocket.Connected)
                 {
                     try
                     {
-                        ClientSocket.Receive(bytes);
-                        string[] R = Encoding.UTF8.GetString(bytes).Split(new string[] { "\n" }, StringSplitOptions.None);
-                        foreach (string r in R)
+                        int count = ClientSocket.Receive(bytes);
+                        // A read of 0 bytes means the server closed the connection.
+                        if (count == 0)
+                            throw new SocketException((int)SocketError.Disconnecting);
+                        string[] R = (rest + new string(chars, 0, decoder.GetChars(bytes, 0, count, chars, 0))).Split(new string[] { "\n" }, StringSplitOptions.None);
+                        rest = R[R.Length - 1];
+                        foreach (string r in R.Take(R.Length - 1))
                         {
                             if (r != "")
                             {
@@ -138,7 +147,8 @@ namespace CCClient_WPF3
                     catch (System.Net.Sockets.SocketException)
                     {
                         // A receive that times out after the 2000 ms set in Connect arrives here
-                        // as a SocketException, so a quiet server is treated as a lost connection.
+                        // as a SocketException, so a quiet server is treated as a lost connection,
+                        // as is a server that closed it.
                         connected = false;
                         string tempmesg = "Connection Timeout. Disconnected.";
                         message_queue.Enqueue(tempmesg);
@@ -146,7 +156,10 @@ namespace CCClient_WPF3
                         // fresh socket replaces it for the next attempt.
                         ClientSocket.Shutdown(SocketShutdown.Both);
                         ClientSocket.Disconnect(false);
+                        ClientSocket.Close();
                         ClientSocket = new Socket(SocketType.Stream, ProtocolType.IP);
+                        rest = "";
+                        decoder.Reset();
                     }
                 }
             }
@@ -233,7 +246,15 @@ namespace CCClient_WPF3
         public bool Send(String msg)
         {
             byte[] Buffer = Encoding.UTF8.GetBytes(msg);
-            ClientSocket.Send(Buffer);
+            try
+            {
+                ClientSocket.Send(Buffer);
+            }
+            catch (Exception)
+            {
+                // A dropped connection that Recive has not noticed yet, or a socket it just closed.
+                return false;
+            }
             return true;
         }
 
@@ -258,10 +279,10 @@ namespace CCClient_WPF3
         {
             if (connected)
             {
-                // The wire format is "name: text\n". When not connected, the typed text stays in
-                // the box.
-                Send(this.username + ": " + this.InputBox.Text + "\n");
-                this.InputBox.Text = "";
+                // The wire format is "name: text\n". When not connected or the send fails, the typed
+                // text stays in the box.
+                if (Send(this.username + ": " + this.InputBox.Text + "\n"))
+                    this.InputBox.Text = "";
             }
         }
         private void ConnectCallback(IAsyncResult ar)
