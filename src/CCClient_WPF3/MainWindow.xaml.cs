@@ -125,7 +125,7 @@ namespace CCClient_WPF3
             {
                 Thread.Sleep(1);
                 byte[] bytes = new byte[4096];
-                char[] chars = new char[4096];
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
                 if (ClientSocket.Connected)
                 {
                     try
