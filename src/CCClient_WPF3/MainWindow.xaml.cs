@@ -150,8 +150,7 @@ namespace CCClient_WPF3
                         // as a SocketException, so a quiet server is treated as a lost connection,
                         // as is a server that closed it.
                         connected = false;
-                        string tempmesg = "Connection Timeout. Disconnected.";
-                        message_queue.Enqueue(tempmesg);
+                        message_queue.Enqueue("Connection Timeout. Disconnected.");
                         // Disconnect(false) leaves the socket unusable for another Connect, so a
                         // fresh socket replaces it for the next attempt.
                         ClientSocket.Shutdown(SocketShutdown.Both);
@@ -405,7 +404,7 @@ namespace CCClient_WPF3
         {
             // Clears the local history only. Nothing is sent to the server.
             MessageBox.Document.Blocks.Clear();
-            MessageBox.AppendText(""+"Message History Cleared.");
+            MessageBox.AppendText("Message History Cleared.");
         }
 
 
