@@ -79,15 +79,15 @@ namespace CCClient_WPF3
             {
                 if (!Convert.ToBase64String(Encoding.UTF8.GetBytes(e.Result as string)).StartsWith("A"))
                 {
-                    string t = e.Result as string;
+                    string text = e.Result as string;
                     // Removes CR, LF and CRLF so each queued piece shows as a single history line.
                     // The "\n" added on append supplies the only break.
-                    t = Regex.Replace(t, @"\r\n?|\n", "");
-                    if (t != "Alive")
+                    text = Regex.Replace(text, @"\r\n?|\n", "");
+                    if (text != "Alive")
                     {
                         // "Alive" lines are kept out of the history, but they still count as
                         // received data in Recive.
-                        MessageBox.AppendText("\n" + t);
+                        MessageBox.AppendText("\n" + text);
                         MessageBox.ScrollToEnd();
                     }
                 }
@@ -134,13 +134,13 @@ namespace CCClient_WPF3
                         // A read of 0 bytes means the server closed the connection.
                         if (count == 0)
                             throw new SocketException((int)SocketError.Disconnecting);
-                        string[] R = (rest + new string(chars, 0, decoder.GetChars(bytes, 0, count, chars, 0))).Split(new string[] { "\n" }, StringSplitOptions.None);
-                        rest = R[R.Length - 1];
-                        foreach (string r in R.Take(R.Length - 1))
+                        string[] lines = (rest + new string(chars, 0, decoder.GetChars(bytes, 0, count, chars, 0))).Split(new string[] { "\n" }, StringSplitOptions.None);
+                        rest = lines[lines.Length - 1];
+                        foreach (string line in lines.Take(lines.Length - 1))
                         {
-                            if (r != "")
+                            if (line != "")
                             {
-                                message_queue.Enqueue(r);
+                                message_queue.Enqueue(line);
                             }
                         }
                     }
