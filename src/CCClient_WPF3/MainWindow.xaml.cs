@@ -125,7 +125,6 @@ namespace CCClient_WPF3
             {
                 Thread.Sleep(1);
                 byte[] bytes = new byte[4096];
-                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
                 if (ClientSocket.Connected)
                 {
                     try
@@ -134,6 +133,7 @@ namespace CCClient_WPF3
                         // A read of 0 bytes means the server closed the connection.
                         if (count == 0)
                             throw new SocketException((int)SocketError.Disconnecting);
+                        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(count)];
                         string[] lines = (rest + new string(chars, 0, decoder.GetChars(bytes, 0, count, chars, 0))).Split(new string[] { "\n" }, StringSplitOptions.None);
                         rest = lines[lines.Length - 1];
                         foreach (string line in lines.Take(lines.Length - 1))
